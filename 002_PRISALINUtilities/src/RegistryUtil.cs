@@ -111,6 +111,7 @@ namespace PRISALIN.Utilities
 
         private void ShowErrorMessage(Exception e, string Title)
         {
+            Console.Error.WriteLine(Title + ": " + e.Message);
         }
 
         /// <summary>
