@@ -74,7 +74,7 @@ namespace OCAdapter
             OCNVRWrapper nvr = site.Recorders.Find(r => r.ID == deviceId);
             if (nvr != null)
                 return nvr.ID;
-            OCCamera cam = site.Cameras.Find(c => c.GetID() == deviceId);
+            OCCamera cam = (OCCamera)GetCameraById(deviceId);
             return cam == null ? null : cam.AdapterDriver.ID;
         }
 
