@@ -55,6 +55,12 @@ namespace Tests
             Assert.Contains("SubscribeStatusUpdates", log);
             Assert.DoesNotContain("WARNING", log);
 
+            // A second Connect on the same instance reconnects, and an event is still queued once.
+            Connect();
+            site.Send(new OCCameraEvent("cam-1", 101, "Motion", DateTime.UtcNow));
+            monitor.GetNextEvent();
+            Assert.False(monitor.HasEvent());
+
             site.Online = false;
             Assert.False(monitor.isOnline());
             Assert.Equal("", monitor.GetOcuVersion());

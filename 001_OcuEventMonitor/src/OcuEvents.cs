@@ -147,6 +147,7 @@ namespace OcuEventMonitor
                     // The adapter is discarded on failure, so the next Connect builds a new one.
                     // Success keeps the adapter and reuses it.
                     _adapter = null;
+                    connected = false;
                     return false;
                 }
                 else if (res == LoginResult.Success_WithError)
@@ -182,10 +183,8 @@ namespace OcuEventMonitor
                             camIds.Add(occam.GetID());
                         }
                     }
-                    // Dictionary.Add throws on a key that is already present. A second Connect on
-                    // the same instance re-adds the same recorder IDs, lands in the catch below
-                    // and returns false.
-                    nvrsToCameras.Add(wrapper.ID, camIds);
+                    // A second Connect on the same instance replaces the recorder's earlier mapping.
+                    nvrsToCameras[wrapper.ID] = camIds;
                 }
 
                 // Must establish NVR connections before sending PTZ commands else they'll fail
@@ -261,8 +260,9 @@ namespace OcuEventMonitor
 
                 // Attach delegate for recipt of new events
                 Log("Attach delegate");
-                // Attached after the subscriptions. Each successful Connect adds this handler
-                // again.
+                // Attached after the subscriptions. Removed first, so a second successful Connect
+                // on the kept adapter does not attach it twice.
+                _adapter.OnOcularisUpdate -= OnUpdateReceived;
                 _adapter.OnOcularisUpdate += OnUpdateReceived;
                 return true;
             }
@@ -546,11 +546,12 @@ namespace OcuEventMonitor
                         }
                     }
                     // Write the log message
-                    StreamWriter sw = new StreamWriter(logFileName, true);
-                    if (isNewLog)
-                        sw.WriteLine("Log overflow, starting new log");
-                    sw.WriteLine(lines);
-                    sw.Close();
+                    using (StreamWriter sw = new StreamWriter(logFileName, true))
+                    {
+                        if (isNewLog)
+                            sw.WriteLine("Log overflow, starting new log");
+                        sw.WriteLine(lines);
+                    }
                 }
             }
             catch (System.Exception)

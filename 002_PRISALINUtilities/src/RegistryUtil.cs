@@ -74,6 +74,10 @@ namespace PRISALIN.Utilities
                 {
                     throw e;
                 }
+                finally
+                {
+                    sk1.Close();
+                }
             }
             return retVal;
         }
@@ -97,9 +101,11 @@ namespace PRISALIN.Utilities
 
                 // Setting
 
-                RegistryKey sk1 = rk.CreateSubKey(keyPath);
-                // Save the value
-                sk1.SetValue(KeyName, Value);
+                using (RegistryKey sk1 = rk.CreateSubKey(keyPath))
+                {
+                    // Save the value
+                    sk1.SetValue(KeyName, Value);
+                }
             }
             catch (Exception e)
             {
