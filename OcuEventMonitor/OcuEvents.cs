@@ -114,7 +114,7 @@ namespace OcuEventMonitor
                 // Throws while no adapter exists, before any Connect or after a failed login. The
                 // catch then returns an empty string.
                 string serverVersion = _adapter.GetServerVersionString().Trim();
-                if (_adapter.GetServerVersionString().Trim() == "1.0.0.0")
+                if (serverVersion == "1.0.0.0")
                     return "";
                 return serverVersion;
             }
@@ -168,8 +168,8 @@ namespace OcuEventMonitor
                 foreach (OCAdapter.OCNVRWrapper wrapper in _adapter.NVRs)
                 {
                     Log(string.Format("Found NVR: {0} - {1}", wrapper.Label, wrapper.ID));
-                    var adap = wrapper.Adapter;
-                    var nvrprotocol = adap.Protocol();
+                    var nvrAdapter = wrapper.Adapter;
+                    var nvrprotocol = nvrAdapter.Protocol();
                     Log("NVR protocol: '" + nvrprotocol + "'");
                     List<string> camIds = new List<string>();
                     // Every camera is scanned once for each recorder. A camera whose driver ID
@@ -202,25 +202,23 @@ namespace OcuEventMonitor
                         if (cam is IDynamicURLProvider)
                         {
                             nvrsBeingHandledCount++;
-                            var cam2 = cam as IDynamicURLProvider;
+                            var urlProvider = cam as IDynamicURLProvider;
                             // The returned URL is unused. The call only asks the recorder owning
                             // this first camera to start connecting, so that PTZ commands sent
                             // later do not fail.
-                            var liveUrl = cam2.GetDynamicLiveURL();
+                            urlProvider.GetDynamicLiveURL();
                         }
                     }
                 }
 
                 Log("Waiting for NVR connections...");
                 int nvrsConnected = 0;
-                int secs = 0;
+                int waitPasses = 0;
                 // Ends when every handled recorder reports a non-empty live URL, or after the pass
                 // limit. If no recorders were handled, the loop never runs.
-                while (nvrsConnected < nvrsBeingHandledCount && secs < 60)
+                while (nvrsConnected < nvrsBeingHandledCount && waitPasses < 60)
                 {
-                    // Counts loop passes, not seconds: 60 passes of a 250 ms sleep give about 15
-                    // seconds of waiting at most.
-                    secs++; // about 15 seconds max
+                    waitPasses++; // about 15 seconds max
                     Thread.Sleep(250);
                     // Recounted from zero on every pass, so a recorder counts only while its live
                     // URL is non-empty on that pass.
@@ -233,8 +231,8 @@ namespace OcuEventMonitor
                             var cam = _adapter.GetCameraById(camId);
                             if (cam is IDynamicURLProvider)
                             {
-                                var cam2 = cam as IDynamicURLProvider;
-                                var liveUrl = cam2.GetDynamicLiveURL();
+                                var urlProvider = cam as IDynamicURLProvider;
+                                var liveUrl = urlProvider.GetDynamicLiveURL();
                                 if (! String.IsNullOrEmpty(liveUrl))
                                     nvrsConnected++;
                             }
@@ -297,11 +295,10 @@ namespace OcuEventMonitor
                                evtArgs.OccurredTime.ToLocalTime().ToString("MM/dd/yyyy HH:mm:ss")));
 
                     // Ignore old events (system time skew, likely)
-                    var nowminus20 = DateTime.Now.Subtract(TimeSpan.FromSeconds(15));
-                    // Anything more than 15 seconds older than local now is dropped, although the
-                    // variable name says 20. An alert stamped 14:00:00 is queued at 14:00:14 and
-                    // skipped at 14:00:16.
-                    if (evtArgs.OccurredTime.ToLocalTime() < nowminus20)
+                    var oldestEventTime = DateTime.Now.Subtract(TimeSpan.FromSeconds(15));
+                    // Anything more than 15 seconds older than local now is dropped. An alert
+                    // stamped 14:00:00 is queued at 14:00:14 and skipped at 14:00:16.
+                    if (evtArgs.OccurredTime.ToLocalTime() < oldestEventTime)
                     {
                         Log("Skipping old event");
                         return;
@@ -327,11 +324,11 @@ namespace OcuEventMonitor
                 }
                 else if (obj is OCAdapter.OCSystemStatus)
                 {
-                    OCAdapter.OCSystemStatus cam = obj as OCAdapter.OCSystemStatus;
+                    OCAdapter.OCSystemStatus systemStatus = obj as OCAdapter.OCSystemStatus;
                     // Disabled, in-progress and not-connected all become OFFLINE. Any state not
                     // listed becomes NO_SUCH_CAMERA.
                     CameraStatus status = CameraStatus.NO_SUCH_CAMERA;
-                    var st = cam.GetStatus();
+                    var st = systemStatus.GetStatus();
                     if(st == SystemState.Dissabled)
                         status = CameraStatus.OFFLINE;
                     else if(st == SystemState.In_progress)
@@ -344,32 +341,32 @@ namespace OcuEventMonitor
                         status = CameraStatus.UNKNOWN;
                     else
                         status = CameraStatus.NO_SUCH_CAMERA;
-                    var systemGUID = cam.GetSystemGUID();
-                    if(cam.GetSystemType() == SystemType.SERVER)
+                    var systemGUID = systemStatus.GetSystemGUID();
+                    if(systemStatus.GetSystemType() == SystemType.SERVER)
                     {
                         // A server status is only logged and never queued.
                         var serverId = _adapter.GetServerByDeviceId(systemGUID);
-                        Log(string.Format("OnOcularisUpdate Status: {0} for systemGUID='{1}' serverID='{2}'", cam.GetStatus().ToString(), systemGUID, serverId));
+                        Log(string.Format("OnOcularisUpdate Status: {0} for systemGUID='{1}' serverID='{2}'", systemStatus.GetStatus().ToString(), systemGUID, serverId));
                     }
-                    else if(cam.GetSystemType() == SystemType.CAMERA)
+                    else if(systemStatus.GetSystemType() == SystemType.CAMERA)
                     {
-                        Log(string.Format("OnOcularisUpdate Status: {0} for camera={1}: ", cam.GetStatus().ToString(), systemGUID));
+                        Log(string.Format("OnOcularisUpdate Status: {0} for camera={1}: ", systemStatus.GetStatus().ToString(), systemGUID));
 
-                        ICamera acam = this._adapter.GetCameraById(systemGUID);
-                        if (acam == null)
+                        ICamera camera = this._adapter.GetCameraById(systemGUID);
+                        if (camera == null)
                         {
                             Log("No camera found in adapter for ID=" + systemGUID);
                             return;
                         }
 
                         // Avoid inserting duplicate status events into Queue
-                        CameraStatus exch;
-                        var exists = cameraStatus.TryGetValue(acam.GetID(), out exch);
-                        if (!exists || exch != status)
+                        CameraStatus knownStatus;
+                        var exists = cameraStatus.TryGetValue(camera.GetID(), out knownStatus);
+                        if (!exists || knownStatus != status)
                         {
                             // This table is also what GetCameraStatus reads. A camera with no
                             // status update since start therefore reports NO_SUCH_CAMERA.
-                            cameraStatus[acam.GetID()] = status;
+                            cameraStatus[camera.GetID()] = status;
 
                             OcuEvent ocuevt = default(OcuEvent);
                             ocuevt.isAdapterNotCamera = false;
@@ -536,7 +533,6 @@ namespace OcuEventMonitor
                     if (File.Exists(logFileName))
                     {
                         FileInfo logInfo = new FileInfo(logFileName);
-                        long logFileSize = logInfo.Length;
                         // Size is checked before each write, so the file can grow past 500000
                         // bytes by one message before it is deleted and restarted.
                         if (logInfo.Length > MAX_LOG_SIZE)
